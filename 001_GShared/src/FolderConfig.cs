@@ -11,7 +11,7 @@ namespace GShared;
 /// &lt;type&gt;  &lt;folder&gt;/&lt;wildcard&gt;
 /// </code>
 /// <c>&lt;type&gt;</c> is one of <c>gan, file, image, head, body, sound, level</c>;
-/// <c>head</c> maps to the ImageHead asset and <c>body</c> to the ImageBody asset. <c>&lt;folder&gt;</c> is relative to
+/// <c>head</c> maps to the Head asset and <c>body</c> to the Body asset. <c>&lt;folder&gt;</c> is relative to
 /// the data directory and may be nested; wildcards are only allowed in the filename part, never
 /// in folder names.
 /// </summary>
@@ -23,8 +23,8 @@ public sealed class FolderConfig
             ["file"] = AssetCategory.File,
             ["gan"] = AssetCategory.Gan,
             ["image"] = AssetCategory.Image,
-            ["head"] = AssetCategory.ImageHead,
-            ["body"] = AssetCategory.ImageBody,
+            ["head"] = AssetCategory.Head,
+            ["body"] = AssetCategory.Body,
             ["sound"] = AssetCategory.Sound,
             ["level"] = AssetCategory.Level,
         };

@@ -325,7 +325,7 @@ public sealed class SecureChannel : IDisposable
 /// <summary>Raised when the peer runs a different protocol version, so it
 /// can explain why instead of reporting a generic handshake failure.</summary>
 public sealed class ProtocolVersionMismatchException(ushort remoteVersion)
-    : IOException($"Server speaks protocol v{remoteVersion}; this client speaks v{VersionInfo.ProtocolVersion}.")
+    : IOException($"Server speaks protocol v{remoteVersion}; this client speaks v{ProtocolConstants.Version}.")
 {
     public ushort RemoteVersion { get; } = remoteVersion;
 }

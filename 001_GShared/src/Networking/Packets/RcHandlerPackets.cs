@@ -34,6 +34,60 @@ namespace GShared.Networking.Packets
         }
     }
 
+    public sealed class RcChatPacket : IPacket
+    {
+        public PacketId Id => PacketId.RcChat;
+
+        public string Account = "";
+        public string Text = "";
+
+        public void Serialize(PacketWriter writer) { writer.WriteString(Account); writer.WriteString(Text); }
+        public void Deserialize(PacketReader reader) { Account = reader.ReadString(); Text = reader.ReadString(); }
+    }
+
+    public sealed class RcCommandPacket : IPacket
+    {
+        public PacketId Id => PacketId.RcCommand;
+
+        public string Command = "";
+
+        public void Serialize(PacketWriter writer) => writer.WriteString(Command);
+        public void Deserialize(PacketReader reader) => Command = reader.ReadString();
+    }
+
+    /// <summary>
+    /// One online player as the remote-control player list shows it.
+    /// </summary>
+    public sealed class RcPlayerInfo
+    {
+        public uint PlayerId;
+        public string Account = "";
+        public string Nick = "";
+        public string LevelName = "";
+        public float X;
+        public float Y;
+
+        public void Serialize(PacketWriter writer)
+        {
+            writer.WriteUInt32(PlayerId);
+            writer.WriteString(Account);
+            writer.WriteString(Nick);
+            writer.WriteString(LevelName);
+            writer.WriteSingle(X);
+            writer.WriteSingle(Y);
+        }
+
+        public void Deserialize(PacketReader reader)
+        {
+            PlayerId = reader.ReadUInt32();
+            Account = reader.ReadString();
+            Nick = reader.ReadString();
+            LevelName = reader.ReadString();
+            X = reader.ReadSingle();
+            Y = reader.ReadSingle();
+        }
+    }
+
     public sealed class RcPlayerListPacket : IPacket
     {
         public PacketId Id => PacketId.RcPlayerList;
@@ -371,6 +425,19 @@ namespace GShared.Networking.Packets
         public PacketId Id => PacketId.RcServerOptionsGet;
         public void Serialize(PacketWriter writer) { }
         public void Deserialize(PacketReader reader) { }
+    }
+
+    /// <summary>
+    /// The reply to RcServerOptionsGetPacket, in the same JSON form RcServerOptionsSetPacket sends.
+    /// </summary>
+    public sealed class RcServerOptionsDataPacket : IPacket
+    {
+        public PacketId Id => PacketId.RcServerOptionsData;
+
+        public string Json = "";
+
+        public void Serialize(PacketWriter writer) => writer.WriteString(Json);
+        public void Deserialize(PacketReader reader) => Json = reader.ReadString();
     }
 
     public sealed class RcServerOptionsSetPacket : IPacket
