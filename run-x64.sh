@@ -11,4 +11,5 @@ dotnet publish "$project" -c Release -r linux-x64 --self-contained -p:PublishRea
 if [ "$(uname -m)" = x86_64 ]; then
     exec "$out/$name" "$@"
 fi
-exec qemu-x86_64-static -L / "$out/$name" "$@"
+# .NET's W^X double mapping of its code pages crashed V8 tests under qemu-user now and then.
+DOTNET_EnableWriteXorExecute=0 exec qemu-x86_64-static -L / "$out/$name" "$@"

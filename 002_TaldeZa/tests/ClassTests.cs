@@ -11,7 +11,7 @@ public class ClassTests
         host.Write("greeter", Greeter);
         host.Load("a", "export function onInitialized() { say(this.join('greeter')); say(this.helper()); say(JSON.stringify(this.joinedclasses)); }");
 
-        Assert.Equal(["greeter for a", "true", "helped a", "[\"greeter\"]"], host.Said);
+        Assert.Equal(["greeter for a", "True", "helped a", "[\"greeter\"]"], host.Said);
         Assert.Equal(["greeter"], host.JoinedClassesOf("a"));
         Assert.Equal("[\"greeter\"]", host.JoinedClassesJson("a"));
         Assert.True(host.LeaveClass("a", "greeter"));
@@ -49,7 +49,7 @@ public class ClassTests
         Assert.Empty(host.JoinedClassesOf("a"));
         Assert.True(host.JoinClass("a", "loop"));
 
-        Assert.Equal(["inner join false"], host.Said);
+        Assert.Equal(["inner join False"], host.Said);
         Assert.Equal(["loop"], host.JoinedClassesOf("a"));
     }
 }
