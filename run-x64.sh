@@ -11,5 +11,6 @@ dotnet publish "$project" -c Release -r linux-x64 --self-contained -p:PublishRea
 if [ "$(uname -m)" = x86_64 ]; then
     exec "$out/$name" "$@"
 fi
-# .NET's W^X double mapping of its code pages crashed V8 tests under qemu-user now and then.
-DOTNET_EnableWriteXorExecute=0 exec qemu-x86_64-static -L / "$out/$name" "$@"
+# Under qemu-user, V8 tests crashed now and then while .NET rewrote code it runs (W^X double
+# mapping, tiered re-JIT); ReadyToRun code is used as it is without them.
+DOTNET_EnableWriteXorExecute=0 DOTNET_TieredCompilation=0 exec qemu-x86_64-static -L / "$out/$name" "$@"

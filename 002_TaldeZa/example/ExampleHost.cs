@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using Microsoft.ClearScript;
+using Microsoft.ClearScript.V8;
 using TaldeZa;
 
 /// <summary>
@@ -9,6 +10,9 @@ using TaldeZa;
 sealed class ExampleHost : ScriptHost
 {
     private readonly string _classFolder;
+
+    // V8 interprets scripts rather than compiling them to machine code, which crashed under qemu-user.
+    static ExampleHost() => V8Settings.GlobalFlags |= V8GlobalFlags.DisableJITCompilation;
 
     public ExampleHost(string classFolder)
     {

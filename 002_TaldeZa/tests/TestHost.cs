@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using Microsoft.ClearScript;
+using Microsoft.ClearScript.V8;
 using TaldeZa;
 
 /// <summary>
@@ -10,6 +11,10 @@ sealed class TestHost : ScriptHost
 {
     public readonly string Folder = Directory.CreateTempSubdirectory().FullName;
     public readonly List<string> Said = [];
+
+    // With V8 compiling scripts to machine code, tests crashed under qemu-user now and then; every
+    // engine of this process interprets them instead.
+    static TestHost() => V8Settings.GlobalFlags |= V8GlobalFlags.DisableJITCompilation;
 
     public TestHost()
     {
