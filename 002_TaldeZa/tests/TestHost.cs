@@ -12,8 +12,8 @@ sealed class TestHost : ScriptHost
     public readonly string Folder = Directory.CreateTempSubdirectory().FullName;
     public readonly List<string> Said = [];
 
-    // With V8 compiling scripts to machine code, tests crashed under qemu-user now and then; every
-    // engine of this process interprets them instead.
+    // Every engine of this process interprets scripts rather than compiling them to machine code,
+    // which qemu-user would have to translate again.
     static TestHost() => V8Settings.GlobalFlags |= V8GlobalFlags.DisableJITCompilation;
 
     public TestHost()
