@@ -11,7 +11,8 @@ sealed class ExampleHost : ScriptHost
 {
     private readonly string _classFolder;
 
-    // V8 interprets scripts rather than compiling them to machine code, which qemu-user would have to translate again.
+    // V8 interprets scripts rather than compiling them to machine code, which qemu-user would
+    // have to translate again.
     static ExampleHost() => V8Settings.GlobalFlags |= V8GlobalFlags.DisableJITCompilation;
 
     public ExampleHost(string classFolder)
