@@ -8,8 +8,8 @@ failed=0
 dotnet run --no-build --project 001_GShared/tests || failed=1
 dotnet run --no-build --project 003_KernSmithGum/tests || failed=1
 # Under qemu-user the V8 test process is still killed by SIGSEGV (exit 139) in some runs, at no
-# particular test; such a run starts again, up to eight times. A failing test is never retried.
-for attempt in 1 2 3 4 5 6 7 8; do
+# particular test; such a run starts again, up to twelve times. A failing test is never retried.
+for attempt in $(seq 12); do
     ./run-x64.sh 002_TaldeZa/tests -parallelMode none
     status=$?
     [ "$(uname -m)" != x86_64 ] && [ $status -eq 139 ] || break
