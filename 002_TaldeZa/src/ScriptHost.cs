@@ -147,7 +147,7 @@ public abstract class ScriptHost : IDisposable
             return false;
 
         object?[] args = Array.Empty<object>();
-        if (argsArray is ScriptObject so)
+        if (argsArray is IJavaScriptObject { Kind: JavaScriptObjectKind.Array } so)
         {
             // A JS array arrives as a ScriptObject and is copied element by element into a host
             // array, so the handler receives separate arguments; any other value, null included,
@@ -262,10 +262,12 @@ public abstract class ScriptHost : IDisposable
     /// </summary>
     protected Script LoadModule(string scriptName, string specifier, string? selfName = null, string group = "", ScriptObject? self = null, bool created = false, bool initialize = true)
     {
+        // A handler may load a script: its own context comes back once the load returns.
+        object? prevName = Engine.Script.__currentScript, prevKey = Engine.Script.__currentScriptKey;
         try
         {
             // Set before the import because module top-level code runs during Execute and must be
-            // attributed to this script; the finally block restores null even if the import
+            // attributed to this script; the finally block restores the caller's even if the import
             // throws.
             Engine.Script.__currentScript = selfName ?? scriptName;
             Engine.Script.__currentScriptKey = scriptName;
@@ -295,11 +297,11 @@ public abstract class ScriptHost : IDisposable
         }
         finally
         {
-            // Once loading returns, __currentScript reports nothing again, so
-            // a synchronously-started TIMER from onCreated doesn't back-link
-            // to this script.
-            Engine.Script.__currentScript = null;
-            Engine.Script.__currentScriptKey = null;
+            // Once loading returns, __currentScript reports the caller's
+            // script again (nothing outside a handler), so a synchronously-started
+            // TIMER from onCreated doesn't back-link to this script.
+            Engine.Script.__currentScript = prevName;
+            Engine.Script.__currentScriptKey = prevKey;
             // Flushed in finally so commands queued by the module body or by
             // onCreated/onInitialized go out even when loading throws.
             Dispatcher.Flush();
@@ -491,6 +493,8 @@ public abstract class ScriptHost : IDisposable
     /// </summary>
     protected object? ImportClassModule(string className, string specifier)
     {
+        // A join from a handler imports here: the handler's context comes back afterwards.
+        object? prevName = Engine.Script.__currentScript, prevKey = Engine.Script.__currentScriptKey;
         try
         {
             // Class body code attributes its commands to the CLASS name.
@@ -505,8 +509,8 @@ public abstract class ScriptHost : IDisposable
         }
         finally
         {
-            Engine.Script.__currentScript = null;
-            Engine.Script.__currentScriptKey = null;
+            Engine.Script.__currentScript = prevName;
+            Engine.Script.__currentScriptKey = prevKey;
             Dispatcher.Flush();
         }
     }

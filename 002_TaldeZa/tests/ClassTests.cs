@@ -9,9 +9,10 @@ public class ClassTests
     {
         using var host = new TestHost();
         host.Write("greeter", Greeter);
-        host.Load("a", "export function onInitialized() { say(this.join('greeter')); say(this.helper()); say(JSON.stringify(this.joinedclasses)); }");
+        host.Load("a", "export function onInitialized() { say(this.join('greeter')); setTimeout(function () { say('timer of', this.name); }, 0); say(this.helper()); say(JSON.stringify(this.joinedclasses)); }");
+        host.Tick(0.1);
 
-        Assert.Equal(["greeter for a", "True", "helped a", "[\"greeter\"]"], host.Said);
+        Assert.Equal(["greeter for a", "True", "helped a", "[\"greeter\"]", "timer of a"], host.Said);
         Assert.Equal(["greeter"], host.JoinedClassesOf("a"));
         Assert.Equal("[\"greeter\"]", host.JoinedClassesJson("a"));
         Assert.True(host.LeaveClass("a", "greeter"));

@@ -33,7 +33,7 @@ public class ModuleTests
     public void ThrowingHandlersNestedTriggersUnloadAndReload()
     {
         using var host = new TestHost();
-        host.Load("a", "export function boom() { throw new Error('a broke'); } export function relay() { __scriptTrigger.trigger('b', 'hear', ['from a']); }");
+        host.Load("a", "export function boom() { throw new Error('a broke'); } export function relay() { __scriptTrigger.trigger('b', 'hear', ['from a']); } export function spawn() { load('c', ''); setTimeout(function () { say('timer of', this.name); }, 0); }");
         string b = host.Write("b", "export function onInitialized() { say('b up'); } export function boom() { say('b still runs'); } export function hear(m) { say('b heard', m); }");
         host.ReloadModule("b", b);
 
@@ -42,8 +42,10 @@ public class ModuleTests
         Assert.True(host.UnloadScript("b"));
         host.TriggerEvent("hear", "nothing");
         host.ReloadModule("b", b);
+        host.TriggerScriptEvent("a", "spawn");
+        host.Tick(0.1);
 
-        Assert.Equal(["b up", "b still runs", "b heard from a", "b up"], host.Said);
+        Assert.Equal(["b up", "b still runs", "b heard from a", "b up", "timer of a"], host.Said);
     }
 }
 

@@ -5,7 +5,8 @@ using TaldeZa;
 
 /// <summary>
 /// Plays the library's caller: loads modules from a folder of its own, registers the "say" and
-/// "fail" commands, and resolves classes from the same folder ("later" always defers).
+/// "fail" commands, lets a script load another with load(name, code), and resolves classes from
+/// the same folder ("later" always defers).
 /// </summary>
 sealed class TestHost : ScriptHost
 {
@@ -21,6 +22,7 @@ sealed class TestHost : ScriptHost
         Engine.DocumentSettings.AccessFlags = DocumentAccessFlags.EnableFileLoading;
         Dispatcher.Register("say", args => Said.Add(string.Join(" ", args.Select(a => a.ToString()))));
         Dispatcher.Register("fail", _ => throw new InvalidOperationException("refused"));
+        Engine.AddHostObject("load", new Action<string, string>((name, code) => Load(name, code)));
     }
 
     public string Write(string name, string code)

@@ -67,9 +67,14 @@ public sealed class ServerIdentity : IDisposable
         var created = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         // GetFullPath ensures a bare file name still has a directory to create.
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
-        File.WriteAllText(path, created.ExportPkcs8PrivateKeyPem());
-        // Restricts the private key file to its owner on Unix; on Windows the file keeps inherited
-        // permissions.
+        // On Unix the private key file is created readable by its owner alone, so no other user can
+        // read it at any moment; on Windows the file keeps inherited permissions.
+        var options = new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write };
+        if (!OperatingSystem.IsWindows())
+            options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
+        using (var writer = new StreamWriter(path, options))
+            writer.Write(created.ExportPkcs8PrivateKeyPem());
+        // The create mode applies to a new file only; this restricts a file that already stood here.
         if (!OperatingSystem.IsWindows())
             File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite);
         return new ServerIdentity(created);
