@@ -267,8 +267,8 @@ public abstract class ScriptHost : IDisposable
         try
         {
             // Set before the import because module top-level code runs during Execute and must be
-            // attributed to this script; the finally block restores the caller's even if the import
-            // throws.
+            // attributed to this script; the finally block restores the caller's context even if
+            // the import throws.
             Engine.Script.__currentScript = selfName ?? scriptName;
             Engine.Script.__currentScriptKey = scriptName;
 
@@ -298,8 +298,8 @@ public abstract class ScriptHost : IDisposable
         finally
         {
             // Once loading returns, __currentScript reports the caller's
-            // script again (nothing outside a handler), so a synchronously-started
-            // TIMER from onCreated doesn't back-link to this script.
+            // script again (nothing outside a handler), so a synchronously-
+            // started TIMER from onCreated doesn't back-link to this script.
             Engine.Script.__currentScript = prevName;
             Engine.Script.__currentScriptKey = prevKey;
             // Flushed in finally so commands queued by the module body or by
