@@ -207,10 +207,10 @@ public sealed class SecureChannel : IDisposable
     private static void WriteHelloHeader(Stream stream)
     {
         Span<byte> header = stackalloc byte[6];
-        // Header is 6 bytes: 4-byte little-endian magic then 2-byte protocol version 5;
+        // Header is 6 bytes: 4-byte little-endian magic then 2-byte protocol version;
         // ValidateHelloHeaderAsync checks the same two values.
-        BinaryPrimitives.WriteUInt32LittleEndian(header, 0x4752_414C);
-        BinaryPrimitives.WriteUInt16LittleEndian(header[4..], 5);
+        BinaryPrimitives.WriteUInt32LittleEndian(header, ProtocolConstants.Magic);
+        BinaryPrimitives.WriteUInt16LittleEndian(header[4..], ProtocolConstants.Version);
         stream.Write(header);
     }
 
@@ -235,11 +235,11 @@ public sealed class SecureChannel : IDisposable
         var header = new byte[6];
         await stream.ReadExactlyAsync(header, ct);
         var magic = BinaryPrimitives.ReadUInt32LittleEndian(header);
-        if (magic != 0x4752_414C)
+        if (magic != ProtocolConstants.Magic)
             throw new InvalidDataException($"Bad handshake magic 0x{magic:X8}.");
 
         var version = BinaryPrimitives.ReadUInt16LittleEndian(header.AsSpan(4));
-        if (version != 5)
+        if (version != ProtocolConstants.Version)
             throw new ProtocolVersionMismatchException(version);
     }
 
@@ -290,8 +290,9 @@ public sealed class SecureChannel : IDisposable
         // The uint is cast to int; a value above int.MaxValue turns negative and fails the
         // lower-bound check below.
         var frameLength = (int)BinaryPrimitives.ReadUInt32LittleEndian(lengthBytes);
-        // At least TagSize so an empty plaintext is valid; at most 1 MiB to bound the allocation.
-        if (frameLength < TagSize || frameLength > 1024 * 1024)
+        // At least TagSize so an empty plaintext is valid; at most MaxFrameSize to bound the
+        // allocation.
+        if (frameLength < TagSize || frameLength > ProtocolConstants.MaxFrameSize)
             throw new InvalidDataException($"Invalid frame length {frameLength}.");
 
         var frame = new byte[frameLength];
