@@ -96,10 +96,9 @@ public sealed class GmapData
     }
 }
 
-/// GMAP decode/encode. Layout (fixed-endian, mirrors LevelCodec conventions; full spec deferred
-/// to docs/work/modernization/09-multigrid.md §4): magic "GMAP", byte version = 1, byte flags = 0,
-/// u16 width, u16 height, string tilesetHint, string mapImage, then Width*Height strings
-/// row-major where "" marks a hole.
+/// GMAP decode/encode. Layout (fixed-endian, mirrors LevelCodec conventions): magic "GMAP",
+/// byte version = 1, byte flags = 0, u16 width, u16 height, string tilesetHint, string mapImage,
+/// then Width*Height strings row-major where "" marks a hole.
 public static partial class GmapCodec
 {
     public const byte Version = 1;

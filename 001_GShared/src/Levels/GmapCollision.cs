@@ -18,12 +18,12 @@ public static class GmapCollision
         int segWidth, int segHeight, int gridWidth, int gridHeight, Func<int, int, LevelData?> memberAt)
     {
         if (!float.IsFinite(x) || !float.IsFinite(y) || !float.IsFinite(w) || !float.IsFinite(h)) return true;
-        // The 0.001 inset keeps an edge lying exactly on a seam out of the neighbouring cell: x 64
-        // with segWidth 64 starts at column 1, and a right edge at 64 stays in column 0.
-        int c0 = (int)MathF.Floor((x + 0.001f) / segWidth), r0 = (int)MathF.Floor((y + 0.001f) / segHeight);
+        // The CollisionEpsilon inset keeps an edge lying exactly on a seam out of the neighbouring
+        // cell: x 64 with segWidth 64 starts at column 1, and a right edge at 64 stays in column 0.
+        int c0 = (int)MathF.Floor((x + LevelData.CollisionEpsilon) / segWidth), r0 = (int)MathF.Floor((y + LevelData.CollisionEpsilon) / segHeight);
         // Max against the start cell keeps a zero or negative size from producing an empty range
         // that would skip every test.
-        int c1 = Math.Max(c0, (int)MathF.Floor((x + w - 0.001f) / segWidth)), r1 = Math.Max(r0, (int)MathF.Floor((y + h - 0.001f) / segHeight));
+        int c1 = Math.Max(c0, (int)MathF.Floor((x + w - LevelData.CollisionEpsilon) / segWidth)), r1 = Math.Max(r0, (int)MathF.Floor((y + h - LevelData.CollisionEpsilon) / segHeight));
         // Any part of the rect off the grid counts as blocked, not free.
         if (c0 < 0 || r0 < 0 || c1 >= gridWidth || r1 >= gridHeight) return true;
         for (int r = r0; r <= r1; r++)

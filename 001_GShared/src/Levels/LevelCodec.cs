@@ -322,7 +322,7 @@ public static class LevelCodec
                 throw new InvalidDataException("Truncated RLE packet.");
 
             ushort countField = reader.ReadUInt16();
-            int count = countField & 0x7fff;
+            int count = countField & MaxPacketCount;
             if (count == 0)
                 throw new InvalidDataException("RLE packet with zero count.");
             // Checked before writing so a corrupt count cannot write past the array.
@@ -451,7 +451,7 @@ public static class LevelCodec
                 throw new InvalidDataException("Truncated collision RLE packet.");
 
             byte countField = reader.ReadByte();
-            int count = countField & 0x7f;
+            int count = countField & MaxCollisionPacketCount;
             if (count == 0)
                 throw new InvalidDataException("Collision RLE packet with zero count.");
             if (idx + count > expectedTiles)
