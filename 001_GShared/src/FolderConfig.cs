@@ -70,11 +70,10 @@ public sealed class FolderConfig
 
     public IReadOnlyList<FolderConfigRule> RulesFor(AssetCategory category)
     {
-        var results = category == AssetCategory.File
+        return category == AssetCategory.File
             ? Rules.Where(r => r.Category == AssetCategory.File).ToList()
             : Rules.Where(r => r.Category == category).Concat(
                 Rules.Where(r => r.Category == AssetCategory.File)).ToList();
-        return results;
     }
 
     /// <summary>Parses folders.txt content. Throws <see cref="InvalidDataException"/> on bad input.</summary>

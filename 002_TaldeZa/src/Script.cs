@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Microsoft.ClearScript;
 using Microsoft.ClearScript.V8;
-using TaldeZa;
 //A wrapper for the Javascript object
 
 namespace TaldeZa

@@ -78,8 +78,7 @@ public static class GanCodec
         header.WriteVarInt(body.Length);
 
         using var output = new MemoryStream();
-        var envelope = header.ToArray();
-        output.Write(envelope);
+        output.Write(header.ToArray());
         // The deflate stream must be disposed before ToArray so its final block is flushed;
         // leaveOpen keeps the MemoryStream usable after that.
         using (var deflate = new DeflateStream(output, CompressionLevel.Optimal, leaveOpen: true))
