@@ -251,8 +251,8 @@ namespace TaldeZa
         }
 
         /// <summary>
-        /// Advances timers and runs promise continuations; ScriptRuntime calls this from
-        /// OnTick. Returns true if anything ran (callbacks may resume suspended scripts).
+        /// Advances timers and runs promise continuations; ScriptHost.Tick calls this. Returns
+        /// true if anything ran (callbacks may resume suspended scripts).
         /// </summary>
         public bool Tick(double deltaSeconds)
         {
