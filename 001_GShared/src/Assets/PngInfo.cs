@@ -17,7 +17,7 @@ public static class PngInfo
             if (stream.ReadAtLeast(header, header.Length, false) < header.Length)
                 return false;
 
-            if (!header[..8].SequenceEqual(Signature))
+            if (!header[..Signature.Length].SequenceEqual(Signature))
                 return false;
 
             // First chunk must be IHDR: length (4, = 13) + type (4) + width (4) + height (4)
